@@ -49,6 +49,11 @@ public class PlanetHelper
         Compression,  // Plates colliding => red (mountain ranges)
         Shear         // Plates sliding => yellow (transform faults)
     }
+    public enum Mode
+    {
+        Progress,
+        RealWorld
+    }
 
     public class StrainAnalysis
     {
