@@ -174,7 +174,7 @@ public class Oct{
     }
 
     public bool IsInside(Vector3 position){ // If a position is inside an octree
-        return (position > Start && position < Start + Extent);
+        return position.Clamp(Start, Start + Extent) == position;
     }
 
 }
