@@ -103,7 +103,8 @@ public class JobTests : SceneTest
         Assert.Equal(new Vector2I(32, 16), map.GetSize());
         var northPole = VertexColors()[NearestVertex(Vector3.Up)].ToRgba32();
         Assert.All(Enumerable.Range(0, 32), x => Assert.Equal(northPole, map.GetPixel(x, 0).ToRgba32()));
-        Assert.NotEqual(northPole, map.GetPixel(16, 8).ToRgba32());
+        var pixels = Enumerable.Range(0, 32 * 16).Select(i => map.GetPixel(i % 32, i / 32).ToRgba32());
+        Assert.True(pixels.Distinct().Count() > 10);
     }
 
     [Fact]
