@@ -32,14 +32,13 @@ public class MeshDataTool
         _edges.Clear();
         _vertexEdges = new List<int>[vertices.Length];
         for (var i = 0; i < vertices.Length; i++) _vertexEdges[i] = new List<int>();
-        var edgeIds = new Dictionary<(int, int), int>();
+        var seen = new HashSet<(int, int)>();
         for (var i = 0; i < indices.Length; i++)
         {
             var a = indices[i];
             var b = indices[i % 3 == 2 ? i - 2 : i + 1];
             var key = a < b ? (a, b) : (b, a);
-            if (edgeIds.ContainsKey(key)) continue;
-            edgeIds[key] = _edges.Count;
+            if (!seen.Add(key)) continue;
             _vertexEdges[a].Add(_edges.Count);
             _vertexEdges[b].Add(_edges.Count);
             _edges.Add(key);

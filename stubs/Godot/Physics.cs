@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine: ray queries against the sphere collision shapes of a viewport,
-// the Dictionary they answer with, and Variant as far as the scripts use it.
+// and Variant as far as the scripts use it (the Dictionary they answer with is in Collections/).
 using System.Linq;
 
 namespace Godot;
