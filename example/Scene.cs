@@ -59,8 +59,9 @@ public static class Scene
 
     public static void Frame(Main main)
     {
-        main._Process(1 / 60.0);
-        Input.EndFrame();
+        // The engine ends the frame even when a script throws.
+        try { main._Process(1 / 60.0); }
+        finally { Input.EndFrame(); }
     }
 
     /// <summary>One typed command (see the README), as the scene's input or signal.</summary>
@@ -131,8 +132,8 @@ public static class Scene
     private static void PressForOneFrame(Main main, string action)
     {
         Input.ActionPress(action);
-        Frame(main);
-        Input.ActionRelease(action);
+        try { Frame(main); }
+        finally { Input.ActionRelease(action); }
     }
 
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

@@ -163,6 +163,7 @@ public partial class Main : Control
 
     public void UpdateTime()
     {
+        if (!int.TryParse(GetNode<LineEdit>("%Year").Text, out var year) || year < 1 || year > 9999) return;
         var surfacePoint = GetNode<Node3D>("%Pointer").GlobalPosition;
         var sunPos = GetNode<Node3D>("%Sun").GlobalTransform.Basis.Z;
 
@@ -243,6 +244,7 @@ public partial class Main : Control
         {
             GetNode<Label>("%PlateId").Text = "00";
             GetNode<Label>("%IsLandform").Text = "U";
+            GetNode<Label>("%Area").Text = "00%";
         }
     }
 

@@ -110,7 +110,7 @@ public class PlanetHelper
 
     public static float RandF(float min, float max) => min + (max - min) * Main.Random.NextSingle();
     #region Initiailization
-    bool StageComplete = true;
+    volatile bool StageComplete = true;
     int _plateCount = 14;
     float _landRatio = 0.4f;
     public List<PlateData> Plates = new();
@@ -119,7 +119,7 @@ public class PlanetHelper
     FastNoiseLite _mountainNoise;
     FastNoiseLite _hfNoise;
     public double StageHangTime = 1;
-    bool _waiting = false;
+    volatile bool _waiting = false;
     public int TesselationLevel = 4;
     Stopwatch _generationStopwatch = new();
     #endregion
@@ -232,25 +232,25 @@ public class PlanetHelper
     public void AdvanceStage()
     {
         Advance = false;
-        if (_waiting) return;
+        if (_waiting || !StageComplete) return;
         System.Timers.Timer timer = new System.Timers.Timer(Mathf.Clamp(StageHangTime, 0.1, 10));
         timer.Elapsed += (object o, ElapsedEventArgs e) =>
         {
             GenerationStage newStage = (GenerationStage)((int)Stage + 1);
             Stage = Stage == StopStage ? GenerationStage.Completed : newStage;
-            if (newStage == GenerationStage.Completed)
+            if (Stage == GenerationStage.Completed)
             {
                 AutoRun = false;
                 _generationStopwatch.Stop();
             }
             else _generationStopwatch.Restart();
             GD.Print($"Stage Started: '{Stage.ToString()}'");
-            _waiting = false;
             StageComplete = false;
+            _waiting = false;
         };
         timer.AutoReset = false;
-        timer.Start();
         _waiting = true;
+        timer.Start();
     }
     #endregion
     public void Process()

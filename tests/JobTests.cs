@@ -181,6 +181,13 @@ public class JobTests : SceneTest
         Do("text year 2024");
         Assert.Equal("y2024/m01/d01 - h00:m00:s00", Text("Date"));
         Assert.Equal("y2024/m01/d01 - h12:m00:s00", Text("LocalTime"));
+
+        // A year that isn't one leaves the time shown while the sliders move.
+        Do("text year 0");
+        Do("slide sun 91.25");
+        Do("text year ");
+        Do("slide planet 6");
+        Assert.Equal("y2024/m01/d01 - h00:m00:s00", Text("Date"));
     }
 
     private ImageResult Png(string name) => ImageResult.FromMemory(File.ReadAllBytes(UserFile(name)), ColorComponents.RedGreenBlueAlpha);
