@@ -109,7 +109,7 @@ public class PlanetHelper
     public bool Advance = false;
 
     public static float RandF(float min, float max) => min + (max - min) * Main.Random.NextSingle();
-    #region Initiailization
+    #region Initialization
     volatile bool StageComplete = true;
     int _plateCount = 14;
     float _landRatio = 0.4f;
@@ -332,16 +332,16 @@ public class PlanetHelper
             foreach (int neigh in GetNeighboringVertices(v.Id, false).ToList())
             {
                 if (Vertices[neigh].EdgeDistance > 0 && Vertices[neigh].EdgeDistance < v.EdgeDistance + 1) continue;
-                VertexData neighDa = Vertices[neigh];
-                neighDa.EdgeDistance = v.EdgeDistance + 1;
-                ColorVertex(neighDa.Id, Plates[v.PlateId].Color * 0.8f);
+                VertexData neighbourData = Vertices[neigh];
+                neighbourData.EdgeDistance = v.EdgeDistance + 1;
+                ColorVertex(neighbourData.Id, Plates[v.PlateId].Color * 0.8f);
             }
             v.StageComplete = true;
         }
         if (!toProcess.Any())
         {
-            float maxStress = Vertices.Max(v => v.EdgeDistance);
-            foreach (var vertexData in Vertices) { vertexData.EdgeDistance /= maxStress; }
+            float maxDistance = Vertices.Max(v => v.EdgeDistance);
+            foreach (var vertexData in Vertices) { vertexData.EdgeDistance /= maxDistance; }
             foreach (var plateData in Plates)
             {
                 plateData.CenterVertexId = Vertices.Where(v => v.PlateId == plateData.Id).MaxBy(v => v.EdgeDistance).Id;
@@ -595,7 +595,7 @@ public class PlanetHelper
     {
         int n = areas.Count;
         double allAreas = areas.Sum(a => a.Vertices.Count * a.PlateExpansion);
-        double targetOcean = allAreas * _landRatio;
+        double targetLand = allAreas * _landRatio;
 
         double bestDiff = double.MaxValue;
         int bestMask = 0;  // will hold the bits for which plates to color LandForm=true
@@ -609,7 +609,7 @@ public class PlanetHelper
                 if ((mask & (1 << i)) != 0)
                     areaSum += ((int)(areas[i].Vertices.Count * areas[i].PlateExpansion));  // include chosen areas, else remain 0
 
-            double diff = Math.Abs(areaSum - targetOcean);
+            double diff = Math.Abs(areaSum - targetLand);
             lock (locker)
             {
                 if (diff < bestDiff)

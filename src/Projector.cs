@@ -23,16 +23,16 @@ public static class Projector
         var pointFile = $"user://points-{resolutionH}-{resolutionH / 2}.dat";
         if (FileAccess.FileExists(pointFile))
         {
-            var itc = FileAccess.Open(pointFile, FileAccess.ModeFlags.Read);
+            var reader = FileAccess.Open(pointFile, FileAccess.ModeFlags.Read);
             for (int x = 0; x < Points.GetLength(0); x++)
             {
                 for (int y = 0; y < Points.GetLength(1); y++)
                 {
                     // Values were written as uint, so casting back to int restores any -1 entries.
-                    Points[x, y] = (int)itc.Get32();
+                    Points[x, y] = (int)reader.Get32();
                 }
             }
-            itc.Close();
+            reader.Close();
         }
 
         else{
@@ -55,15 +55,15 @@ public static class Projector
                         Points[x, y] = id;
                     }
                 });
-            var it = FileAccess.Open(pointFile, FileAccess.ModeFlags.Write);
+            var writer = FileAccess.Open(pointFile, FileAccess.ModeFlags.Write);
             for (int x = 0; x < Points.GetLength(0); x++)
             {
                 for (int y = 0; y < Points.GetLength(1); y++)
                 {
-                    it.Store32((uint)Points[x, y]);
+                    writer.Store32((uint)Points[x, y]);
                 }
             }
-            it.Close();
+            writer.Close();
         }
     }
 

@@ -154,19 +154,19 @@ public class Oct{
         
         // A set bit selects the lower half on that axis, matching WhichSubOct. GetSubStart(5) on
         // the default box gives (-1, 0, -1).
-        bool right   = (oct & 1) != 0;
-        bool up      = (oct & 2) != 0;
-        bool forward = (oct & 4) != 0;
+        bool left   = (oct & 1) != 0;
+        bool bottom = (oct & 2) != 0;
+        bool back   = (oct & 4) != 0;
 
-        newStart.X += (right ?
+        newStart.X += (left ?
             Start.X :
             Start.X + Extent.X * 0.5f);
 
-        newStart.Y += (up ?
+        newStart.Y += (bottom ?
             Start.Y :
             Start.Y + Extent.Y * 0.5f);
 
-        newStart.Z += (forward ?
+        newStart.Z += (back ?
             Start.Z :
             Start.Z + Extent.Z * 0.5f);
 
