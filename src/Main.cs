@@ -189,8 +189,7 @@ public partial class Main : Control
         var angle = Mathf.Atan2(pole.Dot(surfaceDir.Cross(sunDir)), surfaceDir.Dot(sunDir));
 
         // Смещаем на +12, чтобы получить привычный формат: 12:00 когда Солнце в зените
-        var timeOfDay = Mathf.PosMod(angle / (2 * Mathf.Pi) * 24f + 12, 24);
-        return timeOfDay;
+        return Mathf.PosMod(angle / Mathf.Tau * 24f + 12, 24);
     }
 
 
@@ -237,7 +236,7 @@ public partial class Main : Control
         {
             GetNode<Label>("%PlateId").Text = $"{_plate.Id:00}";
             GetNode<Label>("%IsLandform").Text = _plate.IsLandform ? "Y" : "N";
-            var area = (int)((float)_plate.Vertices.Count / (float)_planetHelper.Vertices.Count * 100);
+            var area = (int)((float)_plate.Vertices.Count / _planetHelper.Vertices.Count * 100);
             GetNode<Label>("%Area").Text = $"{area:00}%";
         }
         else
@@ -284,8 +283,8 @@ public partial class Main : Control
     {
         var image = Projector.RenderImage(_planetHelper);
         var size = image.GetSize();
-        for (int x = 0; (float)x < size.X; x++)
-        for (int y = 0; (float)y < size.Y; y++)
+        for (int x = 0; x < size.X; x++)
+        for (int y = 0; y < size.Y; y++)
         {
             var col = image.GetPixel(x, y);
             image.SetPixel(x, y, _gradient.Sample(col.R));
@@ -313,8 +312,7 @@ public partial class Main : Control
     {
         change = new string(change.Where(c => char.IsDigit(c)).ToArray());
         if (!int.TryParse(change, out var resolution)) return;
-        _resolution = resolution;
-        _resolution = Math.Clamp(_resolution, 4, 2048);
+        _resolution = Math.Clamp(resolution, 4, 2048);
     }
 
     public void AxialTiltChanged(string value)

@@ -219,7 +219,7 @@ public class PlanetHelper
         Vector3 tangential = randomVector.Cross(normal);
         if (tangential.Dot(tangential) < Mathf.Epsilon)
         {
-            randomVector = new Vector3(0, 1, 0);
+            randomVector = Vector3.Up;
             tangential = randomVector.Cross(normal);
         }
         tangential = tangential.Normalized();
@@ -361,8 +361,6 @@ public class PlanetHelper
                 {
                     PlateData plateData = Plates[vertexData.PlateId];
                     PlateData otherPlateData = Plates[Vertices[nIndex].PlateId];
-                    var centerVertex = Vertices[plateData.CenterVertexId];
-                    var otherPlateCenterVertex = Vertices[otherPlateData.CenterVertexId];
 
                     Vector3 p1 = Mdt.GetVertex(vertexData.Id);
                     Vector3 p2 = Mdt.GetVertex(nIndex);
